@@ -19,8 +19,8 @@ namespace Zensaro.ExtensionMenuLib
     {
         #region ExtensionMenu
         /// <summary>
-        /// Filled by ReadConfigurationFiles and never cleared here, so each further read appends
-        /// the same entries again.
+        /// Filled by ReadConfigurationFiles, which clears it first, so each read lists every entry
+        /// once.
         /// </summary>
         protected List<ExternalMenuCommandInfo> _externalMenuCommandInfoList = new List<ExternalMenuCommandInfo>();
 
@@ -83,7 +83,7 @@ namespace Zensaro.ExtensionMenuLib
             return lease;
         }
 
-        private string ExternalCommandSearchFolderOverride { get; set; }
+        public string ExternalCommandSearchFolderOverride { get; set; }
         public String MenuConfigurationFileSearchPattern
         {
             get
@@ -126,6 +126,7 @@ namespace Zensaro.ExtensionMenuLib
         {
             string[] folders = GetSearchFolders();
 
+            _externalMenuCommandInfoList.Clear();
             foreach (string folder in folders)
             {
                 string[] files = Directory.GetFiles(folder, MenuConfigurationFileSearchPattern);

@@ -59,7 +59,8 @@ namespace Zensaro.ExtensionMenuLib
         }
 
         /// <summary>
-        /// Each call reads the files again and appends, so calling it twice duplicates the entries.
+        /// Each call reads the files again and appends their entries to the menu; a host that calls
+        /// it again clears the menu first.
         /// </summary>
         public void AddMenuItems(ToolStripMenuItem menu)
         {
