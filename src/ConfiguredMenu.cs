@@ -315,7 +315,8 @@ namespace Zensaro.ExtensionMenuLib
             const int WS_MINIMIZEBOX = 0x20000; //STYLE for the Minimize Box (Button) 
             const int SWP_NOSIZE = 0x1;
             const int SWP_NOMOVE = 0x2;
-            const int SWP_NOZORDER = 0x0020;
+            const int SWP_NOZORDER = 0x0004;
+            const int SWP_FRAMECHANGED = 0x0020;
 
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
             int currentStyle = GetWindowLong(hwnd, GWL_STYLE);
@@ -330,9 +331,10 @@ namespace Zensaro.ExtensionMenuLib
             }
 
             SetWindowLong(hwnd, GWL_STYLE, currentStyle);
-            // The flags keep the window's position, size and z-order unchanged.
+            // The flags keep the window's position, size and z-order unchanged and redraw the frame
+            // with the new style.
             SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0,
-                     SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER);
+                     SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_FRAMECHANGED);
         }
 
         /// <summary>
@@ -344,7 +346,8 @@ namespace Zensaro.ExtensionMenuLib
             const int WS_MAXIMIZEBOX = 0x10000; //STYLE for the Maximize Box (Button) 
             const int SWP_NOSIZE = 0x1;
             const int SWP_NOMOVE = 0x2;
-            const int SWP_NOZORDER = 0x0020;
+            const int SWP_NOZORDER = 0x0004;
+            const int SWP_FRAMECHANGED = 0x0020;
 
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
             int currentStyle = GetWindowLong(hwnd, GWL_STYLE);
@@ -360,7 +363,7 @@ namespace Zensaro.ExtensionMenuLib
 
             SetWindowLong(hwnd, GWL_STYLE, currentStyle);
             SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0,
-                     SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER);
+                     SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_FRAMECHANGED);
         }
     }
     #endregion

@@ -137,8 +137,8 @@ namespace Zensaro.ExtensionMenuLib
                         XmlSerializer xs = new XmlSerializer(typeof(ExtensionMenuItems));
                         ExtensionMenuItems emi = (ExtensionMenuItems)xs.Deserialize(reader);
                         // Set per file for ReadConfigurationFile to read. A file without any
-                        // MenuItem element leaves this null.
-                        ExtensionMenuReader = emi.MenuItem;
+                        // MenuItem element gives an empty list.
+                        ExtensionMenuReader = emi.MenuItem ?? new ExtensionMenuItemsMenuItem[0];
                         ReadConfigurationFile(emi.appTags, folder);
                     }
                 }
@@ -387,21 +387,23 @@ namespace Zensaro.ExtensionMenuLib
                 psi.WorkingDirectory = emci.Path;
             }
 
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
-            process.StartInfo = psi;
-            process.Start();
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+            {
+                process.StartInfo = psi;
+                process.Start();
 
-            // Output is read to the end before WaitForExit, because waiting first could block once
-            // the output pipe fills. Only standard output is captured.
-            while (!process.StandardOutput.EndOfStream)
-            {
-                FireStatusMessage(process.StandardOutput.ReadLine());
-            }
-            process.WaitForExit();
-            // A non-zero exit code is only reported as a status message, not as a click error.
-            if (process.ExitCode != 0)
-            {
-                FireStatusMessage(String.Format("command '{0}' exit code: {1}", command, process.ExitCode));
+                // Output is read to the end before WaitForExit, because waiting first could block
+                // once the output pipe fills. Only standard output is captured.
+                while (!process.StandardOutput.EndOfStream)
+                {
+                    FireStatusMessage(process.StandardOutput.ReadLine());
+                }
+                process.WaitForExit();
+                // A non-zero exit code is only reported as a status message, not as a click error.
+                if (process.ExitCode != 0)
+                {
+                    FireStatusMessage(String.Format("command '{0}' exit code: {1}", command, process.ExitCode));
+                }
             }
         }
 
@@ -437,6 +439,7 @@ namespace Zensaro.ExtensionMenuLib
 
         protected void ExecuteCommand(ExternalMenuCommandInfo emci)
         {
+            AppDomain intram = null;
             try
             {
                 // Raised first so subscribers can update CommandEnvironment before it is read
@@ -445,10 +448,11 @@ namespace Zensaro.ExtensionMenuLib
                 if (emci.IsCommand)
                 {
                     string command = PrepareCommand(emci.Command);
-                    // Exceptions thrown in RunCommand stay with the worker and are not passed to
-                    // ClickHandlerError.
+                    // Exceptions thrown in RunCommand end the worker and are passed to
+                    // ClickHandlerError when it completes.
                     System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
                     worker.DoWork += new System.ComponentModel.DoWorkEventHandler(RunCommand);
+                    worker.RunWorkerCompleted += (s, args) => { if (args.Error != null) FireClickHandlerError(args.Error); };
                     worker.RunWorkerAsync(new object[] { emci, command });
                 }
                 else
@@ -470,7 +474,7 @@ namespace Zensaro.ExtensionMenuLib
                     System.Security.Policy.Evidence evidence = AppDomain.CurrentDomain.Evidence;
                     System.Security.Policy.Evidence evidence2 = new System.Security.Policy.Evidence(evidence);
 
-                    AppDomain intram = AppDomain.CreateDomain("ExtensionMenuDomain", evidence2, setup);
+                    intram = AppDomain.CreateDomain("ExtensionMenuDomain", evidence2, setup);
 
                     // Create an instance of ou class in the new AppDomain.
                     object extensionObjectAsObject = intram.CreateInstanceFromAndUnwrap(fullAssemblyPath, emci.AssemblyType);
@@ -498,8 +502,13 @@ namespace Zensaro.ExtensionMenuLib
             }
             catch (Exception ex)
             {
-                // Only failures that happen before the worker or thread starts arrive here.
+                // Only failures that happen before the worker or thread starts arrive here, so the
+                // add-on domain, if one was made, is no longer needed.
                 FireClickHandlerError(ex);
+                if (intram != null)
+                {
+                    AppDomain.Unload(intram);
+                }
             }
         }
         #endregion

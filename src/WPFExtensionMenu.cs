@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -121,8 +122,11 @@ namespace Zensaro.ExtensionMenuLib
                                 // draw the icon into the bitmap.
                                 gr.DrawIcon(icon, new System.Drawing.Rectangle(0, 0, IconSize, IconSize));
                             }
-                            // convert this to a BitmpaSource
-                            BitmapSource bmpSource = Imaging.CreateBitmapSourceFromHBitmap(iconBmp.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                            // convert this to a BitmpaSource, which copies the pixels, so the
+                            // bitmap handle can be deleted after
+                            IntPtr hBitmap = iconBmp.GetHbitmap();
+                            BitmapSource bmpSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                            DeleteObject(hBitmap);
                             // Freezing makes the image read-only so it can be used from other
                             // threads.
                             bmpSource.Freeze();
@@ -142,6 +146,9 @@ namespace Zensaro.ExtensionMenuLib
 
         #region Private Variables
         private ObservableCollection<MenuItemViewModel> _menuItems = new ObservableCollection<MenuItemViewModel>();
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         #endregion
 

@@ -107,8 +107,10 @@ namespace Zensaro.ExtensionMenuLib
                         {
                             // IconSize is read here, so set it before calling AddMenuItems.
                             Bitmap bmp = new Bitmap(IconSize, IconSize);
-                            Graphics g = Graphics.FromImage(bmp);
-                            g.DrawIcon(ico, new Rectangle(0, 0, IconSize, IconSize));
+                            using (Graphics g = Graphics.FromImage(bmp))
+                            {
+                                g.DrawIcon(ico, new Rectangle(0, 0, IconSize, IconSize));
+                            }
                             item.Image = bmp;
                         }
                     }

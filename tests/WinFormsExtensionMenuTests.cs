@@ -108,6 +108,7 @@ namespace Zensaro.ExtensionMenuLib.Tests
             WriteConfig(_root, "b.menu-extension.config", null, Item("Zip", "command=\"echo\""), Item("Build", "command=\"echo\""));
             WriteConfig(_root, "a.menu-extension.config", null, Item("Merge", "command=\"echo\""));
             File.WriteAllText(Path.Combine(_root, "other.config"), "not a menu");
+            WriteConfig(_root, "c.menu-extension.config", null);
 
             Assert.Equal(new[] { "Build", "Merge", "Zip" }, Names(Fill()));
             // A host that fills a cleared menu again gets each entry once.
