@@ -439,7 +439,7 @@ namespace Zensaro.ExtensionMenuLib
 
         protected void ExecuteCommand(ExternalMenuCommandInfo emci)
         {
-            AppDomain intram = null;
+            AppDomain extensionDomain = null;
             try
             {
                 // Raised first so subscribers can update CommandEnvironment before it is read
@@ -471,13 +471,12 @@ namespace Zensaro.ExtensionMenuLib
 
                     setup.ApplicationName = "ExtensionMenuApplication";
 
-                    System.Security.Policy.Evidence evidence = AppDomain.CurrentDomain.Evidence;
-                    System.Security.Policy.Evidence evidence2 = new System.Security.Policy.Evidence(evidence);
+                    System.Security.Policy.Evidence evidence = new System.Security.Policy.Evidence(AppDomain.CurrentDomain.Evidence);
 
-                    intram = AppDomain.CreateDomain("ExtensionMenuDomain", evidence2, setup);
+                    extensionDomain = AppDomain.CreateDomain("ExtensionMenuDomain", evidence, setup);
 
-                    // Create an instance of ou class in the new AppDomain.
-                    object extensionObjectAsObject = intram.CreateInstanceFromAndUnwrap(fullAssemblyPath, emci.AssemblyType);
+                    // Create an instance of the add-on class in the new AppDomain.
+                    object extensionObjectAsObject = extensionDomain.CreateInstanceFromAndUnwrap(fullAssemblyPath, emci.AssemblyType);
                     if (extensionObjectAsObject == null)
                     {
                         throw new ExtensionMenuException(String.Format("Specified type is missing from the assembly - {0} is missing from {1}", emci.AssemblyType, fullAssemblyPath));
@@ -505,9 +504,9 @@ namespace Zensaro.ExtensionMenuLib
                 // Only failures that happen before the worker or thread starts arrive here, so the
                 // add-on domain, if one was made, is no longer needed.
                 FireClickHandlerError(ex);
-                if (intram != null)
+                if (extensionDomain != null)
                 {
-                    AppDomain.Unload(intram);
+                    AppDomain.Unload(extensionDomain);
                 }
             }
         }
