@@ -342,7 +342,6 @@ namespace Zensaro.ExtensionMenuLib
         /// </summary>
         protected String PrepareCommand(String command)
         {
-            String retcmd = command;
             StringBuilder sb = new StringBuilder();
 
             if (CommandEnvironment != null)
@@ -358,7 +357,7 @@ namespace Zensaro.ExtensionMenuLib
             {
                 throw new ExtensionMenuException(String.Format("the command line length more than {0}kb", (limit/1024)));
             }
-            return retcmd + sb.ToString();
+            return command + sb.ToString();
         }
 
         /// <summary>
