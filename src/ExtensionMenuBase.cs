@@ -116,7 +116,7 @@ namespace Zensaro.ExtensionMenuLib
         }
 
         #region Read Configuration
-        IEnumerable<ExtensionMenuItemsMenuItem> ExtensionMenuReader { get; set; }
+        IEnumerable<ExtensionMenuItemsMenuItem> CurrentFileMenuItems { get; set; }
 
         /// <summary>
         /// Scans every search folder for matching files and sorts the result by name once all files
@@ -138,7 +138,7 @@ namespace Zensaro.ExtensionMenuLib
                         ExtensionMenuItems emi = (ExtensionMenuItems)xs.Deserialize(reader);
                         // Set per file for ReadConfigurationFile to read. A file without any
                         // MenuItem element gives an empty list.
-                        ExtensionMenuReader = emi.MenuItem ?? new ExtensionMenuItemsMenuItem[0];
+                        CurrentFileMenuItems = emi.MenuItem ?? new ExtensionMenuItemsMenuItem[0];
                         ReadConfigurationFile(emi.appTags, folder);
                     }
                 }
@@ -180,7 +180,7 @@ namespace Zensaro.ExtensionMenuLib
             }
 
             ExternalMenuCommandInfo extCmd = null;
-            foreach (ExtensionMenuItemsMenuItem item in ExtensionMenuReader)
+            foreach (ExtensionMenuItemsMenuItem item in CurrentFileMenuItems)
             {
                 extCmd = null;
                 if (!String.IsNullOrEmpty(item.command))
