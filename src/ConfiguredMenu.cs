@@ -106,7 +106,7 @@ namespace Zensaro.ExtensionMenuLib
     public class MenuItemViewModel : MarshalByRefObject, INotifyPropertyChanged
     {
         /// <summary>
-        /// Execute Commando for MenuItemViewModel
+        /// Execute command for MenuItemViewModel
         /// </summary>
         /// <param name="command"></param>
         internal delegate void ExecuteCommandDelegate(ExternalMenuCommandInfo command);

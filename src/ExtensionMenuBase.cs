@@ -65,7 +65,7 @@ namespace Zensaro.ExtensionMenuLib
         }
 
         /// <summary>
-        /// Extra config
+        /// Extends the remoting lease of this object.
         /// </summary>
         [System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.Demand, Flags = System.Security.Permissions.SecurityPermissionFlag.Infrastructure)]
         public override object InitializeLifetimeService()
@@ -103,7 +103,7 @@ namespace Zensaro.ExtensionMenuLib
         }
 
         /// <summary>
-        /// Should the MenuItem's extension exectue as a modal Dialog
+        /// Should the MenuItem's extension execute as a modal dialog
         /// </summary>
         public bool ShowModal { get; set; }
 

@@ -122,7 +122,7 @@ namespace Zensaro.ExtensionMenuLib
                                 // draw the icon into the bitmap.
                                 gr.DrawIcon(icon, new System.Drawing.Rectangle(0, 0, IconSize, IconSize));
                             }
-                            // convert this to a BitmpaSource, which copies the pixels, so the
+                            // convert this to a BitmapSource, which copies the pixels, so the
                             // bitmap handle can be deleted after
                             IntPtr hBitmap = iconBmp.GetHbitmap();
                             BitmapSource bmpSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
